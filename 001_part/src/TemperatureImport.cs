@@ -38,6 +38,7 @@ return method == Method.Scalar ? Counter.Scalar(temperatures, Threshold)
 }
 
 internal ref struct CsvReader(ReadOnlySpan<byte> remaining) {
+private ReadOnlySpan<byte> remaining = remaining;
 public bool TryRead(out int hundredths) {
 hundredths = 0;
 if (remaining.IsEmpty) return false;

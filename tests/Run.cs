@@ -1,0 +1,35 @@
+using System.Diagnostics;
+
+/// <summary>Starts each program from its own build, as a user does, and writes the CSV files it reads.</summary>
+static class Run
+{
+    // The tests run from tests/bin/<Configuration>/net10.0, and each program's build lies at the same depth in its folder.
+    private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    private static readonly string Output = Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory);
+    public static readonly string Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
+
+    public static Process Start(string folder, string name, params string[] args)
+    {
+        ProcessStartInfo info = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        info.ArgumentList.Add(Path.Combine(Root, folder, Output, name + ".dll"));
+        foreach (string arg in args) info.ArgumentList.Add(arg);
+        return Process.Start(info)!;
+    }
+
+    public static (int Exit, string Output) Program(string folder, string name, string input, params string[] args)
+    {
+        using Process process = Start(folder, name, args);
+        Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input);
+        process.StandardInput.Close();
+        process.WaitForExit();
+        return (process.ExitCode, output.Result);
+    }
+
+    public static string Csv(string name, string text)
+    {
+        string path = Path.Combine(Directory, name + ".csv");
+        File.WriteAllText(path, text);
+        return path;
+    }
+}
