@@ -4,7 +4,7 @@ using System.Diagnostics;
 static class Run
 {
     // The tests run from tests/bin/<Configuration>/net10.0, and each program's build lies at the same depth in its folder.
-    private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
     private static readonly string Output = Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory);
     public static readonly string Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
 

@@ -33,7 +33,7 @@ static int Run(string[] args)
                 return 2;
         }
     }
-    catch (Exception exception) when (exception is FormatException or IOException or ArgumentException or UnauthorizedAccessException)
+    catch (Exception exception) when (exception is FormatException or IOException or InvalidDataException or ArgumentException or UnauthorizedAccessException)
     {
         Console.Error.WriteLine(exception.Message);
         return 1;
@@ -48,8 +48,8 @@ static class Study
 {
     public static readonly Fixture[] Fixtures =
     [
-        new("small", 37, 22, 252, "aee547fe00e2a2caf248a827e17d4f1d1b5dcf5fc49eabb5bc8550d88f14fed6", 96),
-        new("day", 86_400, 39_999, 563_281, "4e0267fc738a9bd926b73d97ec3ee8bd11a8c7c09b4445a493fe67767604c340", 3)
+        new("small", 37, 22, 252, "92973f3b8fd20236216691940e96c80453de6de50714aa6adbe4ba935cd9c61d", 96),
+        new("day", 86_400, 39_999, 563_281, "68d83e4ef1739ca2345013dbd29e6738fc7f7e356bc4301e28385afa0f52402f", 3)
     ];
 
     public static void VerifyFixture(string path, Fixture fixture)
