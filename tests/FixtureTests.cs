@@ -28,7 +28,7 @@ public class FixtureTests
     [Fact]
     public void CheckRefusesAChangedFixture()
     {
-        string folder = Directory.CreateTempSubdirectory().FullName;
+        string folder = Directory.CreateDirectory(Path.Combine(Run.Directory, "changed")).FullName;
         File.Copy(Path.Combine(Folder, "day.csv"), Path.Combine(folder, "day.csv"));
         byte[] small = File.ReadAllBytes(Path.Combine(Folder, "small.csv"));
         // Still a valid file with the same count: only the hash tells it apart.

@@ -8,6 +8,8 @@ static class Run
     private static readonly string Output = Path.GetRelativePath(Path.Combine(Root, "tests"), AppContext.BaseDirectory);
     public static readonly string Directory = System.IO.Directory.CreateTempSubdirectory().FullName;
 
+    static Run() => AppDomain.CurrentDomain.ProcessExit += (_, _) => System.IO.Directory.Delete(Directory, true);
+
     public static Process Start(string folder, string name, params string[] args)
     {
         ProcessStartInfo info = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
