@@ -3,12 +3,12 @@ using System.Diagnostics;
 public class FixtureTests
 {
     private static readonly string Fixtures = Path.Combine(Run.Root, "002_part", "fixtures");
-    private static readonly string Folder = Made(Run.Directory);
+    private static readonly string Folder = Made();
 
     // The shipped small.csv beside a day.csv made by the shipped generator, as the README makes them.
-    private static string Made(string parent)
+    private static string Made()
     {
-        string folder = Directory.CreateDirectory(Path.Combine(parent, "fixtures")).FullName;
+        string folder = Directory.CreateDirectory(Path.Combine(Run.Directory, "fixtures")).FullName;
         File.Copy(Path.Combine(Fixtures, "small.csv"), Path.Combine(folder, "small.csv"));
         using Process generator = Process.Start(new ProcessStartInfo("sh", [Path.Combine(Fixtures, "day.sh")]) { RedirectStandardOutput = true })!;
         using (FileStream day = File.Create(Path.Combine(folder, "day.csv"))) generator.StandardOutput.BaseStream.CopyTo(day);

@@ -21,7 +21,8 @@ static class Run
     public static (int Exit, string Output) Program(string folder, string name, string input, params string[] args)
     {
         using Process process = Start(folder, name, args);
-        Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        process.StandardError.ReadToEndAsync();
         process.StandardInput.Write(input);
         process.StandardInput.Close();
         process.WaitForExit();
