@@ -20,9 +20,9 @@ ReadOnlySpan<byte> remaining = source[(header + 1)..];
 CsvReader reader = new(remaining);
 // Fused counts while parsing, with no array and no line count up front.
 if (method == Method.Fused) {
-int c = 0;
-while (reader.TryRead(out int value)) if (value > Threshold) c++;
-return c;
+int hot = 0;
+while (reader.TryRead(out int value)) if (value > Threshold) hot++;
+return hot;
 }
 // One reading per newline, plus a final line lacking one; e.g. "1.00\n2.00" gives 2.
 int count = remaining.Count((byte) '\n');

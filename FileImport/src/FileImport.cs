@@ -226,11 +226,11 @@ ref struct CsvReader
         }
         if (index == first || index + 2 >= span.Length || span[index] != '.')
             throw Invalid();
-        uint a = Digit(span[index + 1]);
-        uint b = Digit(span[index + 2]);
-        if (a >= 10 || b >= 10)
+        uint tenths = Digit(span[index + 1]);
+        uint units = Digit(span[index + 2]);
+        if (tenths >= 10 || units >= 10)
             throw Invalid();
-        hundredths = whole * 100 + (int)a * 10 + (int)b;
+        hundredths = whole * 100 + (int)tenths * 10 + (int)units;
         if (first != 0)
             hundredths = -hundredths;
         index += 3;

@@ -136,22 +136,22 @@ internal ref struct CsvReader
         if (remaining.IsEmpty) return false;
         ReadOnlySpan<byte> b = remaining;
         int p = b[0] == '-' ? 1 : 0;
-        int sign = p;
+        int start = p;
         int whole = 0;
         while (p < b.Length && Digit(b[p]) < 10)
         {
             // At most three whole digits are allowed, so the magnitude stays at or below 99999
             // hundredths.
-            if (p - sign == 3) throw Invalid();
+            if (p - start == 3) throw Invalid();
             whole = whole * 10 + (int)Digit(b[p++]);
         }
         // A digit, a '.', and two more bytes must all be present.
-        if (p == sign || p + 2 >= b.Length || b[p] != '.') throw Invalid();
-        uint a = Digit(b[p + 1]), c = Digit(b[p + 2]);
-        if (a >= 10 || c >= 10) throw Invalid();
+        if (p == start || p + 2 >= b.Length || b[p] != '.') throw Invalid();
+        uint tenths = Digit(b[p + 1]), units = Digit(b[p + 2]);
+        if (tenths >= 10 || units >= 10) throw Invalid();
         // For example, "-12.34" becomes 12*100+34 = 1234, which is then negated.
-        hundredths = whole * 100 + (int)(a * 10 + c);
-        if (sign != 0) hundredths = -hundredths;
+        hundredths = whole * 100 + (int)(tenths * 10 + units);
+        if (start != 0) hundredths = -hundredths;
         p += 3;
         // The final row may end without a newline; CRLF is accepted.
         if (p < b.Length)

@@ -14,20 +14,20 @@ internal static class Program {
         Console.InputEncoding = new UTF8Encoding(false);
         Console.OutputEncoding = new UTF8Encoding(false);
 
-        // Initial stdin, warm-up, and HTTP setup remain outside every DDD measurement.
+        // Initial stdin, warm-up, and HTTP setup remain outside every latency measurement.
         if (args.Length != 2 || !Uri.TryCreate(args[0], UriKind.Absolute, out var server) ||
             server.Scheme != Uri.UriSchemeHttp || args[1] is not ("fresh1" or "keep1" or "keep4" or "keep8" or "batch4" or "batch4x4")) {
             Console.Error.WriteLine("Usage: TransportDelivery http://127.0.0.1:PORT fresh1|keep1|keep4|keep8|batch4|batch4x4");
             return 2;
         }
 
-        string method = args[1];
-        int slots = method switch {
+        string mode = args[1];
+        int slots = mode switch {
             "keep4" or "batch4x4" => 4,
             "keep8" => 8,
             _ => 1
         };
-        int limit = method is "batch4" or "batch4x4" ? 4 : 1;
+        int limit = mode is "batch4" or "batch4x4" ? 4 : 1;
         using var handler = new SocketsHttpHandler {
             UseProxy = false,
             UseCookies = false,
@@ -36,7 +36,7 @@ internal static class Program {
         };
         using var http = new HttpClient(handler) { BaseAddress = server, Timeout = TimeSpan.FromSeconds(6) };
         // fresh1 closes the connection after every request.
-        http.DefaultRequestHeaders.ConnectionClose = method == "fresh1";
+        http.DefaultRequestHeaders.ConnectionClose = mode == "fresh1";
 
         try {
             using var warmup = new HttpRequestMessage(HttpMethod.Get, "/clock");

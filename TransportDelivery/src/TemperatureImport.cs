@@ -31,7 +31,7 @@ internal static class TemperatureImport
         // The row count is the number of newlines, plus one if the last line has none. For
         // example, "1.00\n2.00" gives 1 + 1 = 2.
         int rows = body.Count((byte)'\n');
-        if (!body.IsEmpty && body[^1] != (byte)'\n') rows++;
+        if (!body.IsEmpty && body[^1] != '\n') rows++;
         var values = new int[rows];
         for (int i = 0; i < rows; i++)
             if (!reader.TryRead(out values[i])) throw new FormatException("Missing temperature.");
@@ -52,18 +52,18 @@ internal ref struct CsvReader
         hundredths = 0;
         if (remaining.IsEmpty) return false;
         var span = remaining;
-        int index = span[0] == '-' ? 1 : 0, start = index, unit = 0;
+        int index = span[0] == '-' ? 1 : 0, start = index, whole = 0;
         while (index < span.Length && Digit(span[index]) < 10)
         {
             // At most three integer digits are allowed. For example, "-12.34" becomes -1234.
             if (index - start == 3) throw Invalid();
-            unit = unit * 10 + (int)Digit(span[index++]);
+            whole = whole * 10 + (int)Digit(span[index++]);
         }
         // At least one integer digit must be followed by '.' and two more bytes.
         if (index == start || index + 2 >= span.Length || span[index] != '.') throw Invalid();
         uint tenths = Digit(span[index + 1]), hundredthsDigit = Digit(span[index + 2]);
         if (tenths >= 10 || hundredthsDigit >= 10) throw Invalid();
-        hundredths = unit * 100 + (int)tenths * 10 + (int)hundredthsDigit;
+        hundredths = whole * 100 + (int)tenths * 10 + (int)hundredthsDigit;
         if (start != 0) hundredths = -hundredths;
         index += 3;
         // The last reading may end without a newline, and "\r\n" is accepted.
