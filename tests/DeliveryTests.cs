@@ -20,7 +20,7 @@ public class DeliveryTests
             free.Start();
             Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
-            process = Run.Start("stubs/Receiver", "Receiver", [Url, .. options]);
+            process = Run.Start("stubs/Receiver", [Url, .. options]);
             process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
             process.StandardError.BaseStream.CopyToAsync(Stream.Null);
             using HttpClient client = new();
@@ -43,13 +43,13 @@ public class DeliveryTests
     public void NotificationDeliveryAcknowledgesEachFile(string mode, string keyed, string target)
     {
         using Receiver receiver = keyed == "" ? new() : new(keyed);
-        Assert.Equal((0, $"READY\ne1\t1\tack\t1\t1\t0\n{target}\n"), Run.Program("NotificationDelivery", "NotificationDelivery", $"0\t{Files[1]}\n1\t{Files[2]}\n", receiver.Url, mode));
-        Assert.Equal(1, Run.Program("NotificationDelivery", "NotificationDelivery", Files[1] + "\n", receiver.Url, mode).Exit);
+        Assert.Equal((0, $"READY\ne1\t1\tack\t1\t1\t0\n{target}\n"), Run.Program("NotificationDelivery", $"0\t{Files[1]}\n1\t{Files[2]}\n", receiver.Url, mode));
+        Assert.Equal(1, Run.Program("NotificationDelivery", Files[1] + "\n", receiver.Url, mode).Exit);
     }
 
     private static JsonElement Transport(Receiver receiver, string mode, string lines)
     {
-        (int exit, string output) = Run.Program("TransportDelivery", "TransportDelivery", "CLOCK\n" + lines, receiver.Url, mode);
+        (int exit, string output) = Run.Program("TransportDelivery", "CLOCK\n" + lines, receiver.Url, mode);
         Assert.Equal(0, exit);
         string[] printed = output.TrimEnd('\n').Split('\n');
         Assert.Equal("READY", printed[0]);
@@ -82,6 +82,6 @@ public class DeliveryTests
         Assert.Equal([["e1"], ["e2"], ["e3"]], result.GetProperty("requests").EnumerateArray()
             .Select(request => request.GetProperty("ids").EnumerateArray().Select(id => id.GetString()).ToArray()).OrderBy(ids => ids[0]));
         Assert.All(result.GetProperty("requests").EnumerateArray(), request => Assert.Equal("ack", request.GetProperty("outcome").GetString()));
-        Assert.Equal(1, Run.Program("TransportDelivery", "TransportDelivery", $"CLOCK\n0\t{Files[1]}\n0\t{Files[1]}\n", receiver.Url, "keep1").Exit);
+        Assert.Equal(1, Run.Program("TransportDelivery", $"CLOCK\n0\t{Files[1]}\n0\t{Files[1]}\n", receiver.Url, "keep1").Exit);
     }
 }

@@ -20,7 +20,7 @@ public class FixtureTests
     [Fact]
     public void CheckVerifiesTheFixtures()
     {
-        (int exit, string output) = Run.Program("FileImport", "FileImport", "", "--check", Folder);
+        (int exit, string output) = Run.Program("FileImport", "", "--check", Folder);
         Assert.Equal(0, exit);
         Assert.Contains("\nVerified both file hashes and all three methods on each file.", output);
     }
@@ -34,13 +34,13 @@ public class FixtureTests
         // Still a valid file with the same count: only the hash tells it apart.
         small[8]++;
         File.WriteAllBytes(Path.Combine(folder, "small.csv"), small);
-        Assert.Equal(1, Run.Program("FileImport", "FileImport", "", "--check", folder).Exit);
+        Assert.Equal(1, Run.Program("FileImport", "", "--check", folder).Exit);
     }
 
     [Fact]
     public void BlockTimesEachFixtureAndMethod()
     {
-        (int exit, string output) = Run.Program("FileImport", "FileImport", "", "--block", "1", Folder);
+        (int exit, string output) = Run.Program("FileImport", "", "--block", "1", Folder);
         Assert.Equal(0, exit);
         string[] lines = output.TrimEnd('\n').Split('\n');
         Assert.StartsWith("block,fixture,rows,method,", lines[0]);

@@ -6,17 +6,17 @@ public class ImportTests
 
     [Fact]
     public void ArrivalImportCountsEachFile() =>
-        Assert.Equal((0, "a\t2\nb\t1\n"), Run.Program("ArrivalImport", "ArrivalImport", "", A, B));
+        Assert.Equal((0, "a\t2\nb\t1\n"), Run.Program("ArrivalImport", "", A, B));
 
     [Fact]
     public void ArrivalImportResidentReadsPathsFromStdin() =>
-        Assert.Equal((0, "READY\na\t2\nb\t1\n"), Run.Program("ArrivalImport", "ArrivalImport", A + "\n" + B + "\n", "--resident"));
+        Assert.Equal((0, "READY\na\t2\nb\t1\n"), Run.Program("ArrivalImport", A + "\n" + B + "\n", "--resident"));
 
     [Fact]
     public void ArrivalImportFailures()
     {
-        Assert.Equal(2, Run.Program("ArrivalImport", "ArrivalImport", "").Exit);
-        Assert.Equal(1, Run.Program("ArrivalImport", "ArrivalImport", "", A, Run.Csv("malformed", "celsius\n85.1\n")).Exit);
+        Assert.Equal(2, Run.Program("ArrivalImport", "").Exit);
+        Assert.Equal(1, Run.Program("ArrivalImport", "", A, Run.Csv("malformed", "celsius\n85.1\n")).Exit);
     }
 
     [Fact]
@@ -25,7 +25,7 @@ public class ImportTests
         // Enough readings to fill whole vectors and leave a tail for the widest method.
         string path = Run.Csv("many", "celsius\n" + string.Concat(Enumerable.Range(0, 37).Select(i => $"{(8480 + i) / 100}.{(8480 + i) % 100:D2}\n")));
         foreach (string method in new[] { "scalar", "widest", "fused" })
-            Assert.Equal((0, "16\n"), Run.Program("FileImport", "FileImport", "", "--import", method, path));
-        Assert.Equal(1, Run.Program("FileImport", "FileImport", "", "--import", "vector", path).Exit);
+            Assert.Equal((0, "16\n"), Run.Program("FileImport", "", "--import", method, path));
+        Assert.Equal(1, Run.Program("FileImport", "", "--import", "vector", path).Exit);
     }
 }

@@ -10,17 +10,17 @@ static class Run
 
     static Run() => AppDomain.CurrentDomain.ProcessExit += (_, _) => System.IO.Directory.Delete(Directory, true);
 
-    public static Process Start(string folder, string name, params string[] args)
+    public static Process Start(string folder, params string[] args)
     {
         ProcessStartInfo info = new("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        info.ArgumentList.Add(Path.Combine(Root, folder, Output, name + ".dll"));
+        info.ArgumentList.Add(Path.Combine(Root, folder, Output, Path.GetFileName(folder) + ".dll"));
         foreach (string arg in args) info.ArgumentList.Add(arg);
         return Process.Start(info)!;
     }
 
-    public static (int Exit, string Output) Program(string folder, string name, string input, params string[] args)
+    public static (int Exit, string Output) Program(string folder, string input, params string[] args)
     {
-        using Process process = Start(folder, name, args);
+        using Process process = Start(folder, args);
         Task<string> output = process.StandardOutput.ReadToEndAsync();
         process.StandardError.ReadToEndAsync();
         process.StandardInput.Write(input);
